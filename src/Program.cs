@@ -34,6 +34,7 @@ namespace webSocketDrv
 
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             cmdTitle = "webSocketDrv ver 1.0 by DemoDevices S.A. Tel. 30.2105550299";
             Console.Title = cmdTitle;
             stx[0] = 0x02;
@@ -118,7 +119,7 @@ namespace webSocketDrv
 
         private static void readConfig()
         {
-            processConfig(File.ReadAllLines(Environment.CurrentDirectory + "\\config.txt"));
+            processConfig(File.ReadAllLines(Path.Combine(Environment.CurrentDirectory, "config.txt")));
         }
 
         private static void handlePrefix()
@@ -999,7 +1000,7 @@ namespace webSocketDrv
         {
             SerialPort retVal = new SerialPort();
             retVal.PortName = portName;
-            if (appConfig.scaleType == "2LINE")
+            if (appConfig.custDispType == "2LINE")
             {
                 retVal.BaudRate = 9600;
                 retVal.DataBits = 8;
