@@ -1,5 +1,6 @@
 // Stands in for StackExchange.NetGain: a small WebSocket server with only the members that webSocketDrv calls.
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -42,18 +43,18 @@ namespace StackExchange.NetGain
                 while (socket.State == WebSocketState.Open)
                 {
                     using CancellationTokenSource idle = new CancellationTokenSource(TimeSpan.FromSeconds(ConnectionTimeoutSeconds));
-                    StringBuilder text = new StringBuilder();
+                    MemoryStream text = new MemoryStream();
                     WebSocketReceiveResult result;
                     do
                     {
                         result = await socket.ReceiveAsync(buffer, idle.Token);
-                        text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        text.Write(buffer, 0, result.Count);
                     } while (!result.EndOfMessage);
 
                     if (result.MessageType == WebSocketMessageType.Close)
                         await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                     else if (result.MessageType == WebSocketMessageType.Text)
-                        Received?.Invoke(new Message(text.ToString(), connection, context));
+                        Received?.Invoke(new Message(Encoding.UTF8.GetString(text.ToArray()), connection, context));
                 }
             }
         }
