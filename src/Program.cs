@@ -93,7 +93,7 @@ namespace webSocketDrv
             {
                 if (appConfig.comPortCustDisp.Trim() != "")
                 {
-                    SerialPort custDispSer = setCustDispSerial(appConfig.comPortCustDisp);
+                    using SerialPort custDispSer = setCustDispSerial(appConfig.comPortCustDisp);
                     custDispSer.Open();
 
                     byte[] dispBytes = new byte[5] {stx[0], enq[0], (byte)'F', (byte)'>', etx[0]};
@@ -405,6 +405,7 @@ namespace webSocketDrv
                 string retVal = "";
                 while (tries < maxTries)
                 {
+                    dataLength = 0;
                     scaleSer.Write(rqstCmd, 0, 5);
                     scaleSer.BaseStream.Flush();
 
@@ -432,7 +433,7 @@ namespace webSocketDrv
                     
                 }
 
-                if (tries > maxTries)
+                if (tries >= maxTries)
                     retVal = "ERROR: Δεν υπάρχει επικοινωνία με την ζυγαριά";
                 else
                 {
@@ -629,6 +630,7 @@ namespace webSocketDrv
                 string retVal = "";
                 while (tries < maxTries)
                 {
+                    dataLength = 0;
                     cashRegSer.Write(enq, 0, 1);
                     cashRegSer.BaseStream.Flush();
 
@@ -636,6 +638,9 @@ namespace webSocketDrv
                     {
                         System.Threading.Thread.Sleep(500);
                         dataLength = cashRegSer.BytesToRead;
+                        tries++;
+                        if (tries > maxTries)
+                            break;
                     }
 
                     if (dataLength > 0)
@@ -650,7 +655,7 @@ namespace webSocketDrv
                         tries++;
                 }
 
-                if (tries > maxTries)
+                if (tries >= maxTries)
                     retVal = "ERROR: Δεν υπάρχει επικοινωνία με την ταμειακή μηχανή";
                 else
                 {
@@ -658,12 +663,18 @@ namespace webSocketDrv
                     dataLength = 0;
                     while (tries < maxTries)
                     {
+                        dataLength = 0;
                         cashRegSer.Write(commandBytes, 0, commandBytes.Length);
                         while (dataLength == 0)
                         {
                             System.Threading.Thread.Sleep(500);
                             dataLength = cashRegSer.BytesToRead;
+                            tries++;
+                            if (tries > maxTries)
+                                break;
                         }
+                        if (dataLength == 0)
+                            break;
 
                         recBuffer = new byte[dataLength];
                         cashRegSer.Read(recBuffer, 0, dataLength);
@@ -673,7 +684,7 @@ namespace webSocketDrv
 
                         tries++;
                     }
-                    if (tries > maxTries)
+                    if (tries >= maxTries)
                         retVal = "ERROR: Δεν υπάρχει επικοινωνία με την ταμειακή μηχανή";
                     else
                     {
@@ -698,6 +709,8 @@ namespace webSocketDrv
         {
             bool stxFound = false;
             List<byte> cmdData = new List<byte>();
+            while (Array.IndexOf(recBuffer, etx[0]) < 0)
+                recBuffer = recBuffer.Append((byte)cashRegSer.ReadByte()).ToArray();
 
             foreach (byte recPart in recBuffer)
             {

@@ -35,6 +35,14 @@ namespace webSocketDrv.Tests
             Assert.Equal(reply, driver.send("scGW"));
         }
 
+        [Fact]
+        public void scaleReplyWithoutItsMarkerIsNoWeight()
+        {
+            using Driver driver = new Driver();
+            driver.scale.fault = "marker wrong";
+            Assert.Equal("ERROR: Δεν υπάρχει επικοινωνία με την ζυγαριά", driver.send("scGW"));
+        }
+
         [Theory]
         [InlineData("cr11~3", "1/3/")]
         [InlineData("crSL~ΨΩΜΙ ΟΛΙΚΗΣ ΑΛΕΣΕΩΣ ΜΕΓΑΛΟ ΜΕΓΕΘΟΣ ΕΞΤΡΑ~ ~1~1.50~1~0", "3/S/ΨΩΜΙ ΟΛΙΚΗΣ ΑΛΕΣΕΩ/Σ ΜΕΓΑΛΟ ΜΕΓΕΘΟΣ Ε/1/1.50/1/0/")]
@@ -62,6 +70,26 @@ namespace webSocketDrv.Tests
         {
             using Driver driver = new Driver(status: status);
             Assert.Equal(reply, driver.send("cr11~1"));
+        }
+
+        [Fact]
+        public void cashRegisterStatusThatComesAfterTheAckIsRead()
+        {
+            using Driver driver = new Driver(status: "00/04/00");
+            driver.cashReg.fault = "frame late";
+            Assert.Equal("ERROR: Τέλος χαρτιού.", driver.send("cr11~1"));
+        }
+
+        [Theory]
+        [InlineData("off")]
+        [InlineData("enquiry refused")]
+        [InlineData("packet unanswered")]
+        [InlineData("packet refused")]
+        public void cashRegisterThatDoesNotTakeTheCommandGivesAnError(string fault)
+        {
+            using Driver driver = new Driver();
+            driver.cashReg.fault = fault;
+            Assert.Equal("ERROR: Δεν υπάρχει επικοινωνία με την ταμειακή μηχανή", driver.send("cr11~1"));
         }
 
         [Fact]

@@ -35,6 +35,9 @@ namespace Devices
 
         // What the device prints, one entry a line, for whoever watches it.
         public readonly BlockingCollection<string> printed = new BlockingCollection<string>();
+        // A fault to show: "off" answers nothing; the cash register may also be "enquiry refused", "packet unanswered",
+        // "packet refused" or "frame late" (its answer comes after the ACK), an ELZAB scale "marker wrong".
+        public string fault = "";
 
         static Device()
         {
@@ -66,7 +69,8 @@ namespace Devices
             while ((count = read(master, buffer, buffer.Length)) > 0)
             {
                 received.AddRange(buffer.Take(count));
-                handle();
+                if (fault != "off")
+                    handle();
                 releaseParity();
             }
         }
@@ -89,7 +93,7 @@ namespace Devices
                     break;
                 case "ELZAB":
                     if (take(new byte[] { 0x1B, 0x4D, 0x03, 0x71, 0x0A }))
-                        send(new byte[] { 0x20, 0x20 }.Concat(Encoding.ASCII.GetBytes(answer.PadLeft(6))).Append((byte)0x0D).ToArray());
+                        send(new byte[] { fault == "marker wrong" ? (byte)0x3F : (byte)0x20, 0x20 }.Concat(Encoding.ASCII.GetBytes(answer.PadLeft(6))).Append((byte)0x0D).ToArray());
                     break;
                 case "TEM":
                     if (take(Encoding.ASCII.GetBytes("98000001\r\n")))
@@ -137,7 +141,7 @@ namespace Devices
             while (received.Count > 0)
             {
                 if (received[0] == 0x05)
-                    send(new byte[] { 0x06 });
+                    send(new byte[] { fault == "enquiry refused" ? (byte)0x15 : (byte)0x06 });
                 if (received[0] != 0x02)
                 {
                     received.RemoveAt(0);
@@ -150,13 +154,16 @@ namespace Devices
                 string sum = Encoding.ASCII.GetString(received.ToArray(), end - 2, 2);
                 received.RemoveRange(0, end + 1);
                 print(w1253.GetString(data));
-                if (sum == checksum(data))
+                if (sum != checksum(data) || fault == "packet refused")
+                    send(new byte[] { 0x15 });
+                else if (fault != "packet unanswered")
                 {
                     byte[] status = Encoding.ASCII.GetBytes(answer);
-                    send(new byte[] { 0x06, 0x02 }.Concat(status).Concat(Encoding.ASCII.GetBytes(checksum(status))).Append((byte)0x03).ToArray());
+                    send(new byte[] { 0x06 });
+                    if (fault == "frame late")
+                        Thread.Sleep(800);
+                    send(new byte[] { 0x02 }.Concat(status).Concat(Encoding.ASCII.GetBytes(checksum(status))).Append((byte)0x03).ToArray());
                 }
-                else
-                    send(new byte[] { 0x15 });
             }
         }
 
@@ -182,12 +189,12 @@ namespace Devices
 
     internal class Program
     {
-        // Devices <display path> <scale path> <cash register path> <scale type> <weight> [status]
+        // Devices <display path> <scale path> <cash register path> <scale type> <weight> [status] [scale fault] [cash register fault]
         static void Main(string[] args)
         {
             new Device("display", args[0], null);
-            new Device(args[3], args[1], args[4]);
-            new Device("cashreg", args[2], args.Length > 5 ? args[5] : "00/00/00");
+            new Device(args[3], args[1], args[4]) { fault = args.Length > 6 ? args[6] : "" };
+            new Device("cashreg", args[2], args.Length > 5 ? args[5] : "00/00/00") { fault = args.Length > 7 ? args[7] : "" };
             Thread.Sleep(Timeout.Infinite);
         }
     }
