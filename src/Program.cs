@@ -222,7 +222,7 @@ namespace webSocketDrv
         private static void handleCashReg()
         {
             string cashRegAnswer = "";
-            SerialPort cashRegSer = setSetialPort(appConfig.comportCashReg);
+            SerialPort cashRegSer = setSerialPort(appConfig.comportCashReg);
             try
             {
                 cashRegSer.Open();
@@ -953,11 +953,11 @@ namespace webSocketDrv
             }
         }
 
-        private static SerialPort setSetialPort(string partName)
+        private static SerialPort setSerialPort(string portName)
         {
             return new SerialPort
             {
-                PortName = partName,
+                PortName = portName,
                 BaudRate = 9600,
                 DataBits = 8,
                 Parity = Parity.None,
