@@ -42,8 +42,8 @@ namespace webSocketDrv
             enq[0] = 0x05;
             ack[0] = 0x06;
             nack[0] = 0x15;
-            lf[0] = 0x0D;
-            cr[0] = 0x0A;
+            lf[0] = 0x0A;
+            cr[0] = 0x0D;
             elicomCmd[0] = 0xAA;
 
 
@@ -340,7 +340,7 @@ namespace webSocketDrv
                 for (int i = 0; i < line2Bytes.Length; i++)
                     cmdBytes.Add(line2Bytes[i]);
 
-                cmdBytes.Add((byte) 0x0D);
+                cmdBytes.Add(cr[0]);
 
                 byte[] sndBytes = cmdBytes.ToArray();
 
