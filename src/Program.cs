@@ -328,14 +328,14 @@ namespace webSocketDrv
                 else
                     line2 = cmdParams[3];
 
-                cmdBytes.Add((byte) 0x1B);
-                cmdBytes.Add((byte) 0x55);
+                cmdBytes.Add(0x1B);
+                cmdBytes.Add(0x55);
                 byte[] line1Bytes = getTextBytes(line1);
                 for (int i = 0; i < line1Bytes.Length; i++)
                     cmdBytes.Add(line1Bytes[i]);
 
-                cmdBytes.Add((byte) 0x1B);
-                cmdBytes.Add((byte) 0x44);
+                cmdBytes.Add(0x1B);
+                cmdBytes.Add(0x44);
                 byte[] line2Bytes = getTextBytes(line2);
                 for (int i = 0; i < line2Bytes.Length; i++)
                     cmdBytes.Add(line2Bytes[i]);
