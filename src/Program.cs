@@ -505,15 +505,13 @@ namespace webSocketDrv
         private static string sendToElicom(SerialPort scaleSer)
         {
             int dataLength = 0, tries = 0;
-            byte[] rqstCmd = new byte[1];
-            rqstCmd[0] = elicomCmd[0];
             try
             {
 
                 string retVal = "";
                 while (tries < maxTries)
                 {
-                    scaleSer.Write(rqstCmd, 0, 1);
+                    scaleSer.Write(elicomCmd, 0, 1);
                     scaleSer.BaseStream.Flush();
 
                     while (dataLength == 0)
@@ -766,10 +764,9 @@ namespace webSocketDrv
             List<byte> cmdBytes = new List<byte>();
             cmdBytes.Add(stx[0]);
             byte bytesum = 0x00;
-            int i = 0;
             string selSum = "";
 
-            for (i = 0; i < packetData.Length; i++)
+            for (int i = 0; i < packetData.Length; i++)
             {
                 bytesum += packetData[i];
                 cmdBytes.Add(packetData[i]);
