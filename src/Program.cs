@@ -97,7 +97,7 @@ namespace webSocketDrv
                     custDispSer.Open();
 
                     byte[] dispBytes = new byte[5] {stx[0], enq[0], (byte)'F', (byte)'>', etx[0]};
-                    custDispSer.Write(dispBytes, 0, 5);
+                    custDispSer.Write(dispBytes, 0, dispBytes.Length);
                     custDispSer.BaseStream.Flush();
 
                     custDispSer.Close();
@@ -406,7 +406,7 @@ namespace webSocketDrv
                 while (tries < maxTries)
                 {
                     dataLength = 0;
-                    scaleSer.Write(rqstCmd, 0, 5);
+                    scaleSer.Write(rqstCmd, 0, rqstCmd.Length);
                     scaleSer.BaseStream.Flush();
 
                     while (dataLength == 0)
